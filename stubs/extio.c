@@ -58,8 +58,9 @@ static void *run(void *arg) {
   clock_gettime(CLOCK_MONOTONIC, &start);
   while (running) {
     for (int i = 0; i < BLOCK; i++, n++) {
-      buf[2 * i] = (int16_t)lrint(AMPLITUDE * cos(step * (n % RATE)));
-      buf[2 * i + 1] = (int16_t)lrint(AMPLITUDE * sin(step * (n % RATE)));
+      double phase = step * (n % RATE);
+      buf[2 * i] = (int16_t)lrint(AMPLITUDE * cos(phase));
+      buf[2 * i + 1] = (int16_t)lrint(AMPLITUDE * sin(phase));
     }
     cb(BLOCK, 0, 0, buf);
     long long ns = ++blocks * BLOCK * 1000000000LL / RATE + start.tv_nsec;

@@ -8,7 +8,7 @@ public class BridgeTests
 {
   // The stand-in receiver's rate, its tone's step per pair (12 kHz at 192 kHz) and amplitude.
   const int Rate = 192000;
-  const double Step = 2 * Math.PI * 12000 / 192000, Amplitude = 16384 / 32768.0;
+  const double Step = 2 * Math.PI * 12000 / Rate, Amplitude = 16384 / 32768.0;
 
   static readonly string Root = FindRoot();
 
