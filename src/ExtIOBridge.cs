@@ -475,6 +475,7 @@ internal class ExtIOBridge
   [STAThread]
   private static int Main(string[] args) {
     VoidFn stop = null, close = null;
+    Thread writer = null;
     bool opened = false, started = false;
     try {
       if (args.Length == 1 && args[0] == "--self-test") return SelfTest();
@@ -523,7 +524,7 @@ internal class ExtIOBridge
       if (show != null) show();
       rate = ReadRate();
       int receiveCenter = center, hardwareCenter = getLO();
-      if (hardwareCenter > 0) receiveCenter = hardwareCenter;
+      if (receiveCenter <= 0 && hardwareCenter > 0) receiveCenter = hardwareCenter;
       // Blocks that arrive during and right after StartHW are dropped until rate and center are
       // read back.
       tuning = true;
@@ -541,10 +542,10 @@ internal class ExtIOBridge
         throw new Exception("ExtIO sample rate: " + rate);
       Console.Error.WriteLine("[phase] IQ receive start rate=" + rate + " block=" +
         startedPairs + " center=" + center);
-      new Thread(delegate() {
+      (writer = new Thread(delegate() {
         try { WritePackets(Console.OpenStandardOutput()); }
         catch (Exception x) { Console.Error.WriteLine("[error] IQ pipe: " + x.Message); quit = true; }
-      }) { IsBackground = true }.Start();
+      }) { IsBackground = true }).Start();
       new Thread(delegate() {
         try {
           string line;
@@ -620,6 +621,8 @@ internal class ExtIOBridge
       quit = true;
       if (started && stop != null) stop();
       if (opened && close != null) close();
+      // The writer drains the queue once quit is set; waiting for it keeps those samples.
+      if (writer != null) writer.Join();
       GC.KeepAlive(callback);
     }
   }

@@ -18,7 +18,8 @@ typedef int (*callback_t)(int count, int status, float offset, void *data);
 
 static const double rates[] = { RATE };
 static callback_t cb;
-static volatile int lo;
+/* A receiver holds the LO of its last run before StartHW sets one. */
+static volatile int lo = 10000000;
 static volatile bool running;
 static pthread_t thread;
 
