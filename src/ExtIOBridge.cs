@@ -408,14 +408,14 @@ internal class ExtIOBridge
       IntPtr p = Marshal.AllocHGlobal(data[i].Length);
       try {
         Marshal.Copy(data[i], 0, p, data[i].Length);
-        foreach (bool sample_swap in new[] { false, true })
+        foreach (bool swapped in new[] { false, true })
         foreach (int count in new[] { 1, 2 }) {
-          swap = sample_swap; Receive(count, 0, 0, p);
+          swap = swapped; Receive(count, 0, 0, p);
           Packet pack = Take(0);
           if (pack == null) throw new Exception("No IQ packet");
           pack.Bytes = ConvertIQ(pack);
-          float I = BitConverter.ToSingle(pack.Bytes, sample_swap ? 4 : 0);
-          float Q = BitConverter.ToSingle(pack.Bytes, sample_swap ? 0 : 4);
+          float I = BitConverter.ToSingle(pack.Bytes, swapped ? 4 : 0);
+          float Q = BitConverter.ToSingle(pack.Bytes, swapped ? 0 : 4);
           float expectI = sampleType == 9 ? -0.99609375f : -1f;
           float expectQ = sampleType == 9 ? 0.99609375f : 0.5f;
           if (I != expectI || Q != expectQ || pack.Count != 1 ||
